@@ -1,0 +1,11 @@
+namespace Velvimex.Licensing.TestClient.Models;
+
+internal enum FeatureType
+{
+    Feature,
+    Version,
+    Integer,
+    Float,
+    String,
+    DateTime
+}
