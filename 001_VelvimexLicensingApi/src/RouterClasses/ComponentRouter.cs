@@ -13,7 +13,7 @@ using System.Globalization;
 using System.Text.Json;
 using Microsoft.Extensions.Options;
 using SystemTextJsonPatch.Operations;
-using Microsoft.Data.SqlClient;
+using Npgsql;
 
 namespace Velvimex.Licensing.Api.RouterClasses;
 
@@ -478,11 +478,11 @@ public class ComponentRouter : RouterBase
     {
         var hasLicense = licenseConfiguration.Value.LicenseData is not null;
 
-        // Only whether a "Certificate" setting exists matters; it controls ShowExpirationDate on
+        // Only whether a "Certificate" setting exists matters; it controls CertificateUploaded on
         // every node.
         var certificateDate = await dbContext.Settings.Where(s => s.Name == "Certificate").Select(s => new { s.Name }).SingleOrDefaultAsync();
 
-        var components = await dbContext.Set<GetComponentsResult>().FromSqlRaw("EXEC GetComponents @Id", new SqlParameter("@Id", id)).ToListAsync();
+        var components = await dbContext.Set<GetComponentsResult>().FromSqlRaw("EXEC GetComponents @Id", new NpgsqlParameter("@Id", id)).ToListAsync();
 
         // Step 1: Create a dictionary to map each component by its Id.
         var componentDictionary = new Dictionary<int, ComponentOutput>();
@@ -496,7 +496,7 @@ public class ComponentRouter : RouterBase
             {
                 // First pass creates one output per distinct Id so a child can be linked to a
                 // parent appearing in any row.
-                componentDictionary[component.Id] = new ComponentOutput(component.Id, null, component.Name, Features: new List<FeatureOutput>(), Modules: new List<ComponentOutput>(), Description: component.Description, IsLicense: component.IsLicense, ShowLicenseMeter: hasLicense, ShowExpirationDate: certificateDate?.Name is not null);
+                componentDictionary[component.Id] = new ComponentOutput(component.Id, null, component.Name, OrganizationName: null, Features: new List<FeatureOutput>(), Modules: new List<ComponentOutput>(), Description: component.Description, IsLicense: component.IsLicense, LicenseApplied: hasLicense, CertificateUploaded: certificateDate?.Name is not null);
             }
         }
 
@@ -513,7 +513,7 @@ public class ComponentRouter : RouterBase
                 {
                     // The root is rebuilt and replaces the first-pass entry, so children linked to
                     // that entry are not under the returned root.
-                    rootModule = new ComponentOutput(Id: component.Id, ParentId: null, Name: component.Name, Features: new List<FeatureOutput>(), Modules: new List<ComponentOutput>(), Description: component.Description, IsLicense: component.IsLicense, ShowLicenseMeter: hasLicense, ShowExpirationDate: certificateDate?.Name is not null);
+                    rootModule = new ComponentOutput(Id: component.Id, OrganizationId: null, Name: component.Name, OrganizationName: null, Features: new List<FeatureOutput>(), Modules: new List<ComponentOutput>(), Description: component.Description, IsLicense: component.IsLicense, LicenseApplied: hasLicense, CertificateUploaded: certificateDate?.Name is not null);
                     componentDictionary[component.Id] = rootModule;
                 }
             }

@@ -6,7 +6,7 @@ using Velvimex.Licensing.Api.SearchSpecifications;
 using Ardalis.Specification;
 using Microsoft.AspNetCore.DataProtection;
 using Microsoft.AspNetCore.Mvc;
-using Microsoft.Data.SqlClient;
+using Npgsql;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Options;
 using System.IO.Compression;
@@ -99,7 +99,7 @@ public class LicenseRouter : ComponentRouter
     protected async Task<IResult> DeleteLicenseAsync([FromServices] ApiDbContext dbContext, [FromRoute] int id)
     {
         int productId = dbContext.Licenses.Where(l => l.Id == id).Select(l => new { l.ProductId }).Single().ProductId;
-        SqlParameter parameter = new SqlParameter("@Id", productId);
+        NpgsqlParameter parameter = new NpgsqlParameter("@Id", productId);
         var rows = dbContext.Database
             .ExecuteSqlRaw("EXEC DeleteComponent @Id", parameter);
         return Results.Ok();
@@ -253,7 +253,7 @@ public class LicenseRouter : ComponentRouter
             Expires = expires,
             OrganizationId = orgId != null ? int.Parse(orgId) : 0
         };
-        Models.Entities.License license = licenseInput;
+        Models.Entities.License license = (Models.Entities.License)licenseInput;
         if (eulaFile != null)
         {
             await using var memoryStream = new MemoryStream();
@@ -261,7 +261,7 @@ public class LicenseRouter : ComponentRouter
             license.Eula = memoryStream.ToArray();
         }
 
-        LicenseValue licenseValue = licenseInput;
+        LicenseValue licenseValue = (LicenseValue)licenseInput;
         byte[]? certificateData = null;
         byte[]? signature = null;
         var tmp = await dbContext.Settings.SingleOrDefaultAsync(s => s.Name == "Certificate");

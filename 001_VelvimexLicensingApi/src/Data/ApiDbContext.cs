@@ -1,0 +1,39 @@
+using Microsoft.EntityFrameworkCore;
+using Velvimex.Licensing.Api.Data.StoredProcedureResults;
+using Velvimex.Licensing.Api.Models.Entities;
+using Velvimex.Licensing.Api.Models.Entities.FeatureEntity;
+
+namespace Velvimex.Licensing.Api.Data;
+
+public class ApiDbContext(DbContextOptions<ApiDbContext> options) : DbContext(options)
+{
+    public DbSet<Component> Components { get; set; }
+    public DbSet<Feature> Features { get; set; }
+    public DbSet<License> Licenses { get; set; }
+    public DbSet<Organization> Organizations { get; set; }
+    public DbSet<Product> Products { get; set; }
+    public DbSet<Settings> Settings { get; set; }
+
+    protected override void OnModelCreating(ModelBuilder modelBuilder)
+    {
+        modelBuilder.Entity<Component>().HasMany(c => c.Components).WithOne().HasForeignKey(c => c.ComponentId);
+        modelBuilder.Entity<Component>().HasMany(c => c.Features).WithOne().HasForeignKey(f => f.ComponentId);
+        modelBuilder.Entity<Feature>().HasDiscriminator(f => f.Type)
+            .HasValue<Feature>(FeatureType.Feature)
+            .HasValue<VersionFeature>(FeatureType.Version)
+            .HasValue<IntegerFeature>(FeatureType.Integer)
+            .HasValue<FloatFeature>(FeatureType.Float)
+            .HasValue<StringFeature>(FeatureType.String)
+            .HasValue<DateTimeFeature>(FeatureType.DateTime);
+        modelBuilder.Entity<Organization>().OwnsOne(o => o.Contacts, contacts =>
+            contacts.OwnsMany(c => c.ContactList, contact =>
+            {
+                contact.HasKey(c => c.Id);
+                contact.OwnsMany(c => c.SocialMedias).HasKey(s => s.Id);
+            }))
+            .Navigation(o => o.Contacts).IsRequired();
+        modelBuilder.Entity<Product>().OwnsMany(p => p.Names);
+        modelBuilder.Entity<Product>().OwnsMany(p => p.Descriptions);
+        modelBuilder.Entity<GetComponentsResult>().HasNoKey().ToView(null);
+    }
+}

@@ -1,0 +1,9 @@
+namespace Velvimex.Licensing.Api.Models.Enums;
+
+public enum TitleKind
+{
+    None,
+    Mr,
+    Ms,
+    Dr
+}
