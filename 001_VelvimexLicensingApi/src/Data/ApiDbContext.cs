@@ -32,8 +32,8 @@ public class ApiDbContext(DbContextOptions<ApiDbContext> options) : DbContext(op
                 contact.OwnsMany(c => c.SocialMedias).HasKey(s => s.Id);
             }))
             .Navigation(o => o.Contacts).IsRequired();
-        modelBuilder.Entity<Product>().OwnsMany(p => p.Names);
-        modelBuilder.Entity<Product>().OwnsMany(p => p.Descriptions);
+        modelBuilder.Entity<Product>().ComplexCollection(p => p.Names, names => names.ToJson());
+        modelBuilder.Entity<Product>().ComplexCollection(p => p.Descriptions, descriptions => descriptions.ToJson());
         modelBuilder.Entity<GetComponentsResult>().HasNoKey().ToView(null);
     }
 }

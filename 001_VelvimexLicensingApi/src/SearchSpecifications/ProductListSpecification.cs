@@ -25,7 +25,7 @@ namespace Velvimex.Licensing.Api.SearchSpecifications
             }
 
             // Sorting
-            Expression<Func<Product, object>> sortByName = p => p.Names.Single(n => n.LanguageCountryCode == Thread.CurrentThread.CurrentUICulture.Name);
+            Expression<Func<Product, object>> sortByName = p => p.Names.Single(n => n.LanguageCountryCode == Thread.CurrentThread.CurrentUICulture.Name).String;
             
             if (request.Query.TryGetValue("$sort", out var sortBy))
             {
