@@ -42,9 +42,9 @@ public class LicenseRouter : ComponentRouter
         var url = $"{RouteTemplate}/{{id}}";
         app.MapGet(url, GetAsync);
         app.MapGet($"{RouteTemplate}/count", GetLicenseCountAsync);
-        app.MapPost($"{RouteTemplate}/apply", ApplyLicenseAsync);
+        app.MapPost($"{RouteTemplate}/apply", ApplyLicenseAsync).DisableAntiforgery();
 
-        app.MapPost($"{RouteTemplate}/settings", UploadLicenseSettingsAsync);
+        app.MapPost($"{RouteTemplate}/settings", UploadLicenseSettingsAsync).DisableAntiforgery();
         app.MapGet($"{RouteTemplate}/info", GetLicenseInfoAsync);
         app.MapGet($"{RouteTemplate}/settings", GetLicenseSettingsAsync);
 
@@ -55,7 +55,7 @@ public class LicenseRouter : ComponentRouter
         
         app.MapDelete(url, DeleteLicenseAsync);
 
-        app.MapPost(RouteTemplate, PostAsync).Accepts<IFormFile>("multipart/form-data");
+        app.MapPost(RouteTemplate, PostAsync).Accepts<IFormFile>("multipart/form-data").DisableAntiforgery();
     }
 
     protected async Task<IResult> GetLicenseSettingsAsync([FromServices] ApiDbContext dbContext, HttpRequest httpRequest)
