@@ -5,6 +5,7 @@ using System.Text;
 using System.Text.Json.Nodes;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Mvc.Testing;
+using Microsoft.AspNetCore.TestHost;
 using Microsoft.Extensions.DependencyInjection;
 using Npgsql;
 using Velvimex.Licensing.Api.Data;
@@ -50,7 +51,8 @@ public class ApiFixture : IDisposable
 
         factory = new WebApplicationFactory<RouterBase>().WithWebHostBuilder(builder => builder
             .UseSetting("ConnectionStrings:Default", "Host=127.0.0.1;Database=velvimex_tests;Username=postgres;Password=postgres")
-            .UseSetting("LicenseServer", $"http://127.0.0.1:{port}/"));
+            .UseSetting("LicenseServer", $"http://127.0.0.1:{port}/")
+            .ConfigureServices(services => services.Configure<TestServerOptions>(options => options.PreserveExecutionContext = true)));
         Client = factory.CreateClient();
     }
 

@@ -78,9 +78,10 @@ public class OrganizationRouter : RouterBase
                     dbContext.Update(org);
                     break;
                 case "contacts":
-                    // Nested owned values are changed on the tracked org. Attach keeps the graph
-                    // tracked so new and removed contacts are detected on save.
-                    dbContext.Attach(org);
+                    // Nested owned values are changed on the tracked org. Update keeps the graph
+                    // tracked so new and removed contacts are detected on save, and keeps a name or
+                    // description replaced earlier in the document modified.
+                    dbContext.Update(org);
 
                     switch (splitPath[1].ToLower())
                     {
