@@ -33,9 +33,10 @@ public class ApiFixture : IDisposable
             new NpgsqlCommand("DROP DATABASE IF EXISTS velvimex_tests WITH (FORCE)", connection).ExecuteNonQuery();
         }
 
-        if (Directory.Exists(Path.Combine(AppContext.BaseDirectory, "Licenses")))
+        var licenses = Path.Combine(AppContext.BaseDirectory, "Licenses");
+        if (Directory.Exists(licenses))
         {
-            Directory.Delete(Path.Combine(AppContext.BaseDirectory, "Licenses"), recursive: true);
+            Directory.Delete(licenses, recursive: true);
         }
 
         var listener = new TcpListener(System.Net.IPAddress.Loopback, 0);
