@@ -90,9 +90,11 @@ public class ComponentTests(ApiFixture api)
         Assert.Equal(("Pi5", 2.25), ((string)root["modules"][0]["features"][0]["stringValue"], (double)root["modules"][0]["features"][1]["doubleValue"]));
         Assert.Equal("2031-05-06T07:08:09", (string)root["modules"][0]["modules"][0]["features"][0]["dateTimeValue"]);
 
-        // A module index past the end adds to the component the walk stopped at.
+        // A module index past the end adds to the component the walk stopped at; names replaced
+        // before the adds in one document are kept.
         await api.PatchAsync(url, """
-            [{"op":"replace","path":"/features/0/featureType","value":"String"},
+            [{"op":"replace","path":"/name","value":"Root 3"},{"op":"replace","path":"/features/0/featureType","value":"String"},
+             {"op":"replace","path":"/modules/0/name","value":"B3"},
              {"op":"add","path":"/features/-","value":{"name":"Alpha","featureType":2,"integerValue":"9"}},
              {"op":"add","path":"/modules/0/modules/1","value":{"name":"B.2","features":[{"name":"F","featureType":3,"doubleValue":1.25}],"modules":[]}},
              {"op":"remove","path":"/modules/0/features/1"},{"op":"remove","path":"/modules/1"}]
@@ -101,7 +103,8 @@ public class ComponentTests(ApiFixture api)
         Assert.Equal(["Alpha", "Seats", "Version"], Names(root["features"]));
         Assert.Equal((int)FeatureType.String, (int)root["features"][1]["featureType"]);
         Assert.Equal(9, (int)root["features"][0]["integerValue"]);
-        Assert.Equal(["B2"], Names(root["modules"]));
+        Assert.Equal("Root 3", (string)root["name"]);
+        Assert.Equal(["B3"], Names(root["modules"]));
         Assert.Equal(["Device"], Names(root["modules"][0]["features"]));
         Assert.Equal(["B.1", "B.2"], Names(root["modules"][0]["modules"]));
         Assert.Equal(1.25, (double)root["modules"][0]["modules"][1]["features"][0]["doubleValue"]);

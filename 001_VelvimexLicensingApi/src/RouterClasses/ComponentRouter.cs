@@ -225,8 +225,9 @@ public class ComponentRouter : RouterBase
                                 case "featureType":
                                 {
                                     // The component must be tracked so the feature removal and
-                                    // reinsertion below are recorded against it.
-                                    dbContext.Attach(component);
+                                    // reinsertion below are recorded against it; Update keeps a
+                                    // name or description replaced earlier in the document modified.
+                                    dbContext.Update(component);
 
                                     // Features are indexed in the order loaded by FindComponent,
                                     // which sorts them by name.
@@ -346,7 +347,7 @@ public class ComponentRouter : RouterBase
                                 Components = new List<Component>(),
                                 Description = description
                             };
-                            dbContext.Attach(component);
+                            dbContext.Update(component);
                             AddComponents(newComponent, dbContext, modules);
                             component.Components.Add(newComponent);
                             AddFeatures(newComponent, dbContext, valueAsJson.TryGetProperty("features", out var featuresElement) ? featuresElement.EnumerateArray() : default);
@@ -419,7 +420,7 @@ public class ComponentRouter : RouterBase
                                     continue;
                             }
 
-                            dbContext.Attach(component);
+                            dbContext.Update(component);
                             component.Features.Add(entityToAdd);
                             dbContext.Entry(entityToAdd).State = EntityState.Added;
                             break;
