@@ -62,11 +62,11 @@ public class ComponentTests(ApiFixture api)
         await api.PostJsonAsync("/ajax/component", $$"""{"name":"Zulu","modules":[{"name":"M{{marker}}","features":[],"modules":[]}],"features":[]}""");
         await api.PostJsonAsync("/ajax/component", $$"""{"name":"Licensed","isLicense":true,"modules":[{"name":"M{{marker}}","features":[],"modules":[]}],"features":[]}""");
 
-        var list = await api.GetAsync($"/ajax/component?$search={marker}&$sort=product&$sort-direction=desc");
+        var list = await api.GetAsync($"/ajax/component?$search={marker.ToUpperInvariant()}&$sort=product&$sort-direction=desc");
         Assert.Equal(["Zulu", "Alpha"], list.AsArray().Select(n => (string)n["productName"]));
         var page = await api.GetAsync($"/ajax/component?$search={marker}&$sort=product&$count=1&$skip=1");
         Assert.Equal(["Zulu"], page.AsArray().Select(n => (string)n["productName"]));
-        Assert.Equal(2, (int)await api.GetAsync($"/ajax/component/count?$search={marker}&$count=1"));
+        Assert.Equal(2, (int)await api.GetAsync($"/ajax/component/count?$search={marker.ToUpperInvariant()}&$count=1"));
     }
 
     [Fact]

@@ -84,7 +84,7 @@ public class LicenseTests(ApiFixture api)
         Assert.Equal(["Beta", "Alpha"], await Products($"org-id={organization}&$sort=created"));
         Assert.Equal(["Alpha", "Beta"], await Products($"org-id={organization}&$sort=expires&$sort-direction=desc"));
         Assert.Equal(["Alpha"], await Products($"org-id={organization}&$sort=product&$count=1"));
-        Assert.Equal(3, (await Products($"$search={marker}")).Length);
+        Assert.Equal(3, (await Products($"$search={marker.ToUpperInvariant()}")).Length);
         Assert.Equal(["Gamma"], await Products($"$search={marker}&$sort=organization&$sort-direction=desc&$skip=2"));
         Assert.Equal(2, (int)await api.GetAsync($"/ajax/license/count?org-id={organization}"));
     }

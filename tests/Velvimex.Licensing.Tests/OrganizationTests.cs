@@ -31,7 +31,7 @@ public class OrganizationTests(ApiFixture api)
         await api.PostJsonAsync("/ajax/organization", Organization("C Org", "none", contact: $"C{marker}"));
         await api.PostJsonAsync("/ajax/organization", Organization("A Org", "none", media: $"M{marker}"));
 
-        async Task<string[]> Names(string query) => (await api.GetAsync($"/ajax/organization?$search={marker}{query}")).AsArray().Select(o => (string)o["name"]).ToArray();
+        async Task<string[]> Names(string query) => (await api.GetAsync($"/ajax/organization?$search={marker.ToUpperInvariant()}{query}")).AsArray().Select(o => (string)o["name"]).ToArray();
         Assert.Equal(["A Org", "B Org", "C Org"], await Names(""));
         Assert.Equal(["C Org", "B Org", "A Org"], await Names("&$sort=name&$sort-direction=desc"));
         Assert.Equal(["B Org"], await Names("&$count=1&$skip=1"));

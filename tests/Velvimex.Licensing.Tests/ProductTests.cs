@@ -38,7 +38,7 @@ public class ProductTests(ApiFixture api)
         await api.PostJsonAsync("/ajax/product", Product("C", "X", description: marker));
         CultureInfo.CurrentUICulture = new CultureInfo("de-DE");
 
-        async Task<string[]> Names(string query) => (await api.GetAsync($"/ajax/product?$search={marker}{query}")).AsArray().Select(p => (string)p["name"]).ToArray();
+        async Task<string[]> Names(string query) => (await api.GetAsync($"/ajax/product?$search={marker.ToUpperInvariant()}{query}")).AsArray().Select(p => (string)p["name"]).ToArray();
         Assert.Equal(["X", $"Y {marker}", "Z"], await Names(""));
         Assert.Equal(["Z", $"Y {marker}", "X"], await Names("&$sort=name&$sort-direction=desc"));
         Assert.Equal(3, (int)await api.GetAsync($"/ajax/product/count?$search={marker}"));

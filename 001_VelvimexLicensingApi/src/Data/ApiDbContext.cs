@@ -14,8 +14,15 @@ public class ApiDbContext(DbContextOptions<ApiDbContext> options) : DbContext(op
     public DbSet<Product> Products { get; set; }
     public DbSet<Settings> Settings { get; set; }
 
+    // Strings compare without regard to case, as under SQL Server's default collation.
+    protected override void ConfigureConventions(ModelConfigurationBuilder configurationBuilder)
+    {
+        configurationBuilder.Properties<string>().HaveColumnType("citext");
+    }
+
     protected override void OnModelCreating(ModelBuilder modelBuilder)
     {
+        modelBuilder.HasPostgresExtension("citext");
         modelBuilder.Entity<Component>().HasMany(c => c.Components).WithOne().HasForeignKey(c => c.ComponentId);
         modelBuilder.Entity<Component>().HasMany(c => c.Features).WithOne().HasForeignKey(f => f.ComponentId);
         modelBuilder.Entity<Feature>().HasDiscriminator(f => f.Type)
