@@ -91,14 +91,26 @@ public class ComponentTests(ApiFixture api)
         Assert.Equal("2031-05-06T07:08:09", (string)root["modules"][0]["modules"][0]["features"][0]["dateTimeValue"]);
 
         // A module index past the end adds to the component the walk stopped at; names replaced
-        // before the adds in one document are kept.
-        await api.PatchAsync(url, """
-            [{"op":"replace","path":"/name","value":"Root 3"},{"op":"replace","path":"/features/0/featureType","value":"String"},
-             {"op":"replace","path":"/modules/0/name","value":"B3"},
-             {"op":"add","path":"/features/-","value":{"name":"Alpha","featureType":2,"integerValue":"9"}},
-             {"op":"add","path":"/modules/0/modules/1","value":{"name":"B.2","features":[{"name":"F","featureType":3,"doubleValue":1.25}],"modules":[]}},
-             {"op":"remove","path":"/modules/0/features/1"},{"op":"remove","path":"/modules/1"}]
-            """);
+        // before the adds in one document are kept. A date in an added module is stored as UTC,
+        // whatever the server's time zone.
+        Environment.SetEnvironmentVariable("TZ", "Asia/Tokyo");
+        TimeZoneInfo.ClearCachedData();
+        try
+        {
+            await api.PatchAsync(url, """
+                [{"op":"replace","path":"/name","value":"Root 3"},{"op":"replace","path":"/features/0/featureType","value":"String"},
+                 {"op":"replace","path":"/modules/0/name","value":"B3"},
+                 {"op":"add","path":"/features/-","value":{"name":"Alpha","featureType":2,"integerValue":"9"}},
+                 {"op":"add","path":"/modules/0/modules/1","value":{"name":"B.2","features":[{"name":"F","featureType":3,"doubleValue":1.25},
+                  {"name":"G","featureType":5,"dateTimeValue":"2032-01-02T03:04:05Z"}],"modules":[]}},
+                 {"op":"remove","path":"/modules/0/features/1"},{"op":"remove","path":"/modules/1"}]
+                """);
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("TZ", null);
+            TimeZoneInfo.ClearCachedData();
+        }
         root = await api.GetAsync(url);
         Assert.Equal(["Alpha", "Seats", "Version"], Names(root["features"]));
         Assert.Equal((int)FeatureType.String, (int)root["features"][1]["featureType"]);
@@ -108,9 +120,21 @@ public class ComponentTests(ApiFixture api)
         Assert.Equal(["Device"], Names(root["modules"][0]["features"]));
         Assert.Equal(["B.1", "B.2"], Names(root["modules"][0]["modules"]));
         Assert.Equal(1.25, (double)root["modules"][0]["modules"][1]["features"][0]["doubleValue"]);
+        Assert.Equal("2032-01-02T03:04:05", (string)root["modules"][0]["modules"][1]["features"][1]["dateTimeValue"]);
 
-        await api.PatchAsync(url, """[{"op":"remove","path":"/features/0"}]""");
-        Assert.Equal(["Seats", "Version"], Names((await api.GetAsync(url))["features"]));
+        // A module index past the end removes nothing, nor does a feature under it; a removed
+        // module leaves the list, so the next /modules/0 names the module after it, and rows
+        // tracked by an earlier add are not saved.
+        await api.PatchAsync(url, """
+            [{"op":"remove","path":"/features/0"},{"op":"add","path":"/features/-","value":{"name":"Beta","featureType":4,"stringValue":"b"}},
+             {"op":"remove","path":"/modules/0/modules/5"},{"op":"remove","path":"/modules/0/modules/5/features/0"},
+             {"op":"remove","path":"/modules/0/modules/0"},{"op":"remove","path":"/modules/0/modules/0"}]
+            """);
+        root = await api.GetAsync(url);
+        Assert.Equal(["Beta", "Seats", "Version"], Names(root["features"]));
+        Assert.Equal(["B3"], Names(root["modules"]));
+        Assert.Equal(["Device"], Names(root["modules"][0]["features"]));
+        Assert.Empty(root["modules"][0]["modules"].AsArray());
     }
 
     [Fact]

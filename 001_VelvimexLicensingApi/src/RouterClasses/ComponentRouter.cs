@@ -69,7 +69,8 @@ public class ComponentRouter : RouterBase
         pathSegmentsQueue.Dequeue();
         var childComponentIndex = int.Parse(pathSegmentsQueue.Dequeue());
         // The index is a position in the loaded child list, which is ordered by Id, not a database
-        // key; an index past the end yields null and the current component is returned.
+        // key; an index past the end yields null, and the current component is returned only where
+        // the path ends at that index, where a module is added.
         var childComponent = component.Components.Skip(childComponentIndex).FirstOrDefault();
 
         if (childComponent != null && pathSegmentsQueue.TryPeek(out var nextPathSegment) && nextPathSegment == "modules")
@@ -78,7 +79,7 @@ public class ComponentRouter : RouterBase
         }
         else
         {
-            return childComponent ?? component;
+            return childComponent ?? (pathSegmentsQueue.Any() ? null : component);
         }
     }
 
@@ -440,7 +441,7 @@ public class ComponentRouter : RouterBase
                             // such as a field name does nothing.
                             if (!pathSegmentsQueue.Any())
                             {
-                                var targetFeature = component.Features.Skip(index).FirstOrDefault();
+                                var targetFeature = component?.Features.Skip(index).FirstOrDefault();
                                 if (targetFeature != null)
                                 {
                                     component.Features.Remove(targetFeature);
@@ -451,9 +452,19 @@ public class ComponentRouter : RouterBase
                         }
                         case null:
                         {
-                            // The stored procedure runs at once, outside the pending SaveChanges
-                            // batch.
-                            dbContext.Database.ExecuteSqlRaw("EXEC DeleteComponent @p0", component.Id);
+                            // The path without its last index names the parent. An index past the
+                            // end leaves the walk at the parent itself, which is not its own module,
+                            // so nothing is deleted; a removed module leaves the list, so later
+                            // indexes in the document count without it.
+                            var parentComponent = FindComponentByPath(componentRoot, new Queue<string>(pathAsArray[..^2]));
+                            if (parentComponent.Components.Remove(component))
+                            {
+                                // The stored procedure runs at once, outside the pending
+                                // SaveChanges batch, which then leaves out the deleted rows that
+                                // an earlier operation of the document tracks.
+                                dbContext.Database.ExecuteSqlRaw("EXEC DeleteComponent @p0", component.Id);
+                                DetachComponent(component, dbContext);
+                            }
                             break;
                         }
                     }
@@ -548,6 +559,10 @@ public class ComponentRouter : RouterBase
     protected async Task<IResult> GetComponentByIdAsync([FromServices] ApiDbContext dbContext, [FromRoute] int id, HttpRequest request)
     {
         var component = await GetComponentTreeAsync(dbContext, id);
+        if (component is null)
+        {
+            return Results.NotFound();
+        }
         var dbRequest = component;
         // Retrieve the "org-id" query parameter
         var orgId = request.Query["org-id"];
@@ -590,6 +605,19 @@ public class ComponentRouter : RouterBase
         }
 
         return component;
+    }
+
+    private void DetachComponent(Component component, ApiDbContext dbContext)
+    {
+        dbContext.Entry(component).State = EntityState.Detached;
+        foreach (var feature in component.Features)
+        {
+            dbContext.Entry(feature).State = EntityState.Detached;
+        }
+        foreach (var childComponent in component.Components)
+        {
+            DetachComponent(childComponent, dbContext);
+        }
     }
 
     /// <summary>
@@ -674,8 +702,8 @@ public class ComponentRouter : RouterBase
                 }
                 case FeatureType.DateTime:
                 {
-                    // Unlike the patch path, this value is stored without conversion to UTC.
-                    var dateTimeValue = DateTime.Parse(value.GetProperty("dateTimeValue").GetString(), CultureInfo.InvariantCulture);
+                    // Stored as UTC, as the other patch paths store it.
+                    var dateTimeValue = DateTime.Parse(value.GetProperty("dateTimeValue").GetString(), CultureInfo.InvariantCulture).ToUniversalTime();
                     feature = new DateTimeFeature
                     {
                         Name = featureValue,

@@ -53,9 +53,11 @@ public class OrganizationRouter : RouterBase
     protected virtual async Task<IResult> PatchAsync<T>([FromRoute] int id, [FromBody] JsonPatchDocument jsonPatchDocument, 
         [FromServices] IRepositoryBase<T> repository, [FromServices] ApiDbContext dbContext) where T : BaseEntity
     {
-        // Single throws when no organisation has this id, so an unknown id fails rather than
-        // returning 404.
-        var org = dbContext.Set<Organization>().Single(o => o.Id == id);
+        var org = dbContext.Set<Organization>().SingleOrDefault(o => o.Id == id);
+        if (org is null)
+        {
+            return Results.NotFound();
+        }
 
         foreach (var operation in jsonPatchDocument.Operations)
         {
