@@ -21,10 +21,10 @@ internal class LicenseLoader
     {
         using (var gzipStream = new GZipStream(stream, CompressionMode.Decompress, leaveOpen: false))
         {
-            using var mem2 = new MemoryStream();
-            await gzipStream.CopyToAsync(mem2);
+            using var memoryStream = new MemoryStream();
+            await gzipStream.CopyToAsync(memoryStream);
 
-            var bytes = mem2.ToArray();
+            var bytes = memoryStream.ToArray();
 
             var jsonSettings = new JsonSerializerOptions
             {

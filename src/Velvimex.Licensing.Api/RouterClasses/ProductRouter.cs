@@ -25,13 +25,13 @@ public class ProductRouter : RouterBase
 
         // The id is wrapped in parentheses, so an item URL looks like /ajax/product/(5), unlike
         // the organisation routes.
-        var itemRout = $"{RouteTemplate}/({{id}})";
-        app.MapGet(itemRout, GetAsync<Product>);
-        app.MapDelete(itemRout, DeleteAsync<Product>);
+        var itemRoute = $"{RouteTemplate}/({{id}})";
+        app.MapGet(itemRoute, GetAsync<Product>);
+        app.MapDelete(itemRoute, DeleteAsync<Product>);
         app.MapPost(RouteTemplate, PostAsync<Product>);
-        app.MapPut(itemRout, PutAsync<Product>);
+        app.MapPut(itemRoute, PutAsync<Product>);
 
-        app.MapMethods(itemRout, [HttpMethod.Patch.ToString()], PatchAsync<Product>);
+        app.MapMethods(itemRoute, [HttpMethod.Patch.ToString()], PatchAsync<Product>);
     }
 
     protected async Task<IResult> ListAsync(

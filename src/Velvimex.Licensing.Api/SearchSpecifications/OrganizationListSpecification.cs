@@ -22,8 +22,8 @@ namespace Velvimex.Licensing.Api.SearchSpecifications
             {
                 Query.Where(o => o.Name.Contains(search.ToString()) 
                     || o.Description.Contains(search.ToString()) 
-                    || o.Contacts.ContactList.Any(с => с.Name.Contains(search.ToString())) 
-                    || o.Contacts.ContactList.Any(с => с.SocialMedias.Any(sm => sm.Name.Contains(search.ToString()) || sm.Account.Contains(search.ToString()))));
+                    || o.Contacts.ContactList.Any(c => c.Name.Contains(search.ToString())) 
+                    || o.Contacts.ContactList.Any(c => c.SocialMedias.Any(sm => sm.Name.Contains(search.ToString()) || sm.Account.Contains(search.ToString()))));
             }
 
             // Sorting
