@@ -28,8 +28,7 @@ public class ComponentRouter : RouterBase
 
     public override void AddRoutes(WebApplication app)
     {
-        var searchUrl = RouteTemplate;
-        app.MapGet(searchUrl, SearchAsync);
+        app.MapGet(RouteTemplate, SearchAsync);
         app.MapGet($"{RouteTemplate}/count", GetCountAsync);
         var getWithIdUrl = $"{RouteTemplate}/{{id}}";
         app.MapGet(getWithIdUrl, GetComponentByIdAsync);
@@ -492,11 +491,11 @@ public class ComponentRouter : RouterBase
 
         // Only whether a "Certificate" setting exists matters; it controls CertificateUploaded on
         // every node.
-        var certificateDate = await dbContext.Settings.Where(s => s.Name == "Certificate").Select(s => new { s.Name }).SingleOrDefaultAsync();
+        var certificateSetting = await dbContext.Settings.Where(s => s.Name == "Certificate").Select(s => new { s.Name }).SingleOrDefaultAsync();
 
         var components = await dbContext.Set<GetComponentsResult>().FromSqlRaw("EXEC GetComponents @Id", new NpgsqlParameter("@Id", id)).ToListAsync();
 
-        // Step 1: Create a dictionary to map each component by its Id.
+        // Create a dictionary to map each component by its Id.
         var componentDictionary = new Dictionary<int, ComponentOutput>();
 
         ComponentOutput rootModule = null;
@@ -508,13 +507,13 @@ public class ComponentRouter : RouterBase
             {
                 // First pass creates one output per distinct Id so a child can be linked to a
                 // parent appearing in any row.
-                componentDictionary[component.Id] = new ComponentOutput(component.Id, null, component.Name, OrganizationName: null, Features: new List<FeatureOutput>(), Modules: new List<ComponentOutput>(), Description: component.Description, IsLicense: component.IsLicense, LicenseApplied: hasLicense, CertificateUploaded: certificateDate?.Name is not null);
+                componentDictionary[component.Id] = new ComponentOutput(component.Id, null, component.Name, OrganizationName: null, Features: new List<FeatureOutput>(), Modules: new List<ComponentOutput>(), Description: component.Description, IsLicense: component.IsLicense, LicenseApplied: hasLicense, CertificateUploaded: certificateSetting?.Name is not null);
             }
         }
 
         var previousComponentId = 0;
 
-        // Step 2: Loop through the components again to establish parent-child relationships.
+        // Loop through the components again to establish parent-child relationships.
         foreach (var component in components)
         {
             var hasNewModule = component.Id != previousComponentId || component.FeatureId is null;
@@ -525,7 +524,7 @@ public class ComponentRouter : RouterBase
                 {
                     // The root is rebuilt and replaces the first-pass entry, so children linked to
                     // that entry are not under the returned root.
-                    rootModule = new ComponentOutput(Id: component.Id, OrganizationId: null, Name: component.Name, OrganizationName: null, Features: new List<FeatureOutput>(), Modules: new List<ComponentOutput>(), Description: component.Description, IsLicense: component.IsLicense, LicenseApplied: hasLicense, CertificateUploaded: certificateDate?.Name is not null);
+                    rootModule = new ComponentOutput(Id: component.Id, OrganizationId: null, Name: component.Name, OrganizationName: null, Features: new List<FeatureOutput>(), Modules: new List<ComponentOutput>(), Description: component.Description, IsLicense: component.IsLicense, LicenseApplied: hasLicense, CertificateUploaded: certificateSetting?.Name is not null);
                     componentDictionary[component.Id] = rootModule;
                 }
             }
@@ -563,7 +562,6 @@ public class ComponentRouter : RouterBase
         {
             return Results.NotFound();
         }
-        var dbRequest = component;
         // Retrieve the "org-id" query parameter
         var orgId = request.Query["org-id"];
         Organization org = null;
@@ -573,10 +571,10 @@ public class ComponentRouter : RouterBase
         {
             int orgIdValue = int.Parse(orgId);
              org = dbContext.Organizations.Single(o => o.Id == orgIdValue);
-            dbRequest = dbRequest with { OrganizationId = org.Id, OrganizationName = org.Name};
+            component = component with { OrganizationId = org.Id, OrganizationName = org.Name};
         }
 
-        return Results.Ok(dbRequest);
+        return Results.Ok(component);
     }
 
     /// <summary>
@@ -631,7 +629,7 @@ public class ComponentRouter : RouterBase
             var value = enumerator.Current;
             var name = value.GetProperty("name").GetString();
             var components = value.GetProperty("modules").EnumerateArray();
-            var feature = value.GetProperty("features").EnumerateArray();
+            var features = value.GetProperty("features").EnumerateArray();
             var newComponent = new Component
             {
                 Name = name,
@@ -640,7 +638,7 @@ public class ComponentRouter : RouterBase
             component.Components.Add(newComponent);
             // Marked Added explicitly so the whole new subtree is inserted on the next save.
             dbContext.Entry(newComponent).State = EntityState.Added;
-            AddFeatures(newComponent, dbContext, feature);
+            AddFeatures(newComponent, dbContext, features);
             if (components.Any())
             {
                 AddComponents(newComponent, dbContext, components);
@@ -655,7 +653,7 @@ public class ComponentRouter : RouterBase
         while (enumerator.MoveNext())
         {
             var value = enumerator.Current;
-            var featureValue = value.GetProperty("name").GetString();
+            var featureName = value.GetProperty("name").GetString();
             var featureType = (FeatureType)value.GetProperty("featureType").GetInt32();
             Feature feature = null;
             switch (featureType)
@@ -665,7 +663,7 @@ public class ComponentRouter : RouterBase
                     var version = value.GetProperty("version").GetString();
                     feature = new VersionFeature
                     {
-                        Name = featureValue,
+                        Name = featureName,
                         Version = version
                     };
                     break;
@@ -675,7 +673,7 @@ public class ComponentRouter : RouterBase
                     var integerValue = value.GetProperty("integerValue").GetInt32();
                     feature = new IntegerFeature
                     {
-                        Name = featureValue,
+                        Name = featureName,
                         IntegerValue = integerValue
                     };
                     break;
@@ -685,7 +683,7 @@ public class ComponentRouter : RouterBase
                     var floatValue = value.GetProperty("doubleValue").GetDouble();
                     feature = new FloatFeature
                     {
-                        Name = featureValue,
+                        Name = featureName,
                         DoubleValue = floatValue
                     };
                     break;
@@ -695,7 +693,7 @@ public class ComponentRouter : RouterBase
                     var stringValue = value.GetProperty("stringValue").GetString();
                     feature = new StringFeature
                     {
-                        Name = featureValue,
+                        Name = featureName,
                         StringValue = stringValue
                     };
                     break;
@@ -706,7 +704,7 @@ public class ComponentRouter : RouterBase
                     var dateTimeValue = DateTime.Parse(value.GetProperty("dateTimeValue").GetString(), CultureInfo.InvariantCulture).ToUniversalTime();
                     feature = new DateTimeFeature
                     {
-                        Name = featureValue,
+                        Name = featureName,
                         DateTimeValue = dateTimeValue
                     };
                     break;
@@ -724,8 +722,8 @@ public class ComponentRouter : RouterBase
             [FromServices] ApiDbContext dbContext)
     {
         var specification = new ComponentSpecification(request, dbContext);
-        var appUsers = await repository.ListAsync(specification);
-        return Results.Ok(appUsers);
+        var components = await repository.ListAsync(specification);
+        return Results.Ok(components);
     }
 
     protected async Task<IResult> GetCountAsync([FromServices] IReadRepositoryBase<Component> repository, HttpRequest request, [FromServices] ApiDbContext dbContext)

@@ -25,7 +25,6 @@ public class LicenseRouter : ComponentRouter
     private readonly IHttpClientFactory httpClientFactory;
     private readonly SemaphoreSlim semaphore;
     private readonly IDataProtector dataProtector;
-    private bool disposed;
 
     public LicenseRouter(IOptions<LicenseConfiguration> licenseConfiguration, 
         [FromServices] IHttpClientFactory httpClientFactory, IDataProtectionProvider dataProtectionProvider, [FromServices] SemaphoreSlim semaphore) : base(licenseConfiguration)
@@ -100,7 +99,7 @@ public class LicenseRouter : ComponentRouter
     {
         int productId = dbContext.Licenses.Where(l => l.Id == id).Select(l => new { l.ProductId }).Single().ProductId;
         NpgsqlParameter parameter = new NpgsqlParameter("@Id", productId);
-        var rows = dbContext.Database
+        dbContext.Database
             .ExecuteSqlRaw("EXEC DeleteComponent @Id", parameter);
         return Results.Ok();
     }
@@ -108,24 +107,23 @@ public class LicenseRouter : ComponentRouter
     protected async Task<IResult> GetLicenseInfoAsync()
     {
         string baseDir = AppContext.BaseDirectory;
-        string license = Path.Combine(baseDir, "Licenses");
-        string zipFile = Path.Combine(license, "License.zip");
+        string licenseDirectory = Path.Combine(baseDir, "Licenses");
+        string zipFile = Path.Combine(licenseDirectory, "License.zip");
 
-        if (!Directory.Exists(license) || !System.IO.File.Exists(zipFile))
+        if (!Directory.Exists(licenseDirectory) || !System.IO.File.Exists(zipFile))
         {
             return Results.Ok((LicenseData?)null);
         }
 
-        LicenseConfiguration? licenseData = new LicenseConfiguration();
-        await licenseData.LoadAsync(this.semaphore, this.httpClientFactory);
+        LicenseConfiguration? configuration = new LicenseConfiguration();
+        await configuration.LoadAsync(this.semaphore, this.httpClientFactory);
 
-        return Results.Ok(licenseData.LicenseData);
+        return Results.Ok(configuration.LicenseData);
     }
 
     protected async Task<IResult> GetComponentByIdAsync([FromServices] ApiDbContext dbContext, [FromRoute] int id)
     {
-        var c = await this.GetComponentTreeAsync(dbContext, id);
-        return Results.Ok(c);
+        return Results.Ok(await this.GetComponentTreeAsync(dbContext, id));
     }
 
     protected async Task<IResult> GetAsync([FromRoute] int id, [FromServices] ApiDbContext dbContext)
@@ -151,12 +149,12 @@ public class LicenseRouter : ComponentRouter
             return Results.BadRequest(ex.Message);
         }
         string baseDir = AppContext.BaseDirectory;
-        string license1 = Path.Combine(baseDir, "Licenses");
-        if (!Directory.Exists(license1))
+        string licenseDirectory = Path.Combine(baseDir, "Licenses");
+        if (!Directory.Exists(licenseDirectory))
         {
-            Directory.CreateDirectory(license1);
+            Directory.CreateDirectory(licenseDirectory);
         }
-        string filePath = Path.Combine(license1, "License.zip");
+        string filePath = Path.Combine(licenseDirectory, "License.zip");
         
         await this.semaphore.WaitAsync();
         try
@@ -245,7 +243,7 @@ public class LicenseRouter : ComponentRouter
         [FromForm] string? eulaFileName, [FromForm] DateTime expires, [FromForm] string? certificatePassword,  [FromServices]IRepositoryBase<License> repository,
         HttpRequest httpRequest, [FromServices] ApiDbContext dbContext)
     {
-        string? orgId = httpRequest.Query["org-id"].FirstOrDefault() ?? null;
+        string? orgId = httpRequest.Query["org-id"].FirstOrDefault();
         LicenseInput licenseInput = new LicenseInput
         {
             ProductInput = JsonSerializer.Deserialize<ComponentInput>(productJson, new JsonSerializerOptions { PropertyNamingPolicy = JsonNamingPolicy.CamelCase }),
@@ -264,9 +262,9 @@ public class LicenseRouter : ComponentRouter
         LicenseValue licenseValue = (LicenseValue)licenseInput;
         byte[]? certificateData = null;
         byte[]? signature = null;
-        var tmp = await dbContext.Settings.SingleOrDefaultAsync(s => s.Name == "Certificate");
+        var certificateSetting = await dbContext.Settings.SingleOrDefaultAsync(s => s.Name == "Certificate");
 
-        if (tmp == null)
+        if (certificateSetting == null)
         {
             certificateData = new byte[certificate.Length];
             await using (var stream = certificate.OpenReadStream())
@@ -288,11 +286,11 @@ public class LicenseRouter : ComponentRouter
 
         if (this.licenseConfiguration.Value.LicenseData != null)
         {
-            if (tmp != null)
+            if (certificateSetting != null)
             {
-                certificateData = tmp.BytesValue;
+                certificateData = certificateSetting.BytesValue;
                 certificatePassword = this.dataProtector.Unprotect(JsonSerializer
-                    .Deserialize<IDictionary<string, object>>(tmp.StringValue)["password"]
+                    .Deserialize<IDictionary<string, object>>(certificateSetting.StringValue)["password"]
                     .ToString());
             }
 
@@ -374,8 +372,7 @@ public class LicenseRouter : ComponentRouter
 
         using X509Certificate2 certificate = new X509Certificate2(pfx, password);
         using RSA? privateKey = certificate.GetRSAPrivateKey();
-        var result = privateKey.SignData(data, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
-        return result;
+        return privateKey.SignData(data, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
     }
 
     public async Task<IResult> DownloadEulaAsync([FromRoute] int id,
@@ -411,15 +408,15 @@ public class LicenseRouter : ComponentRouter
 
     public async Task<IResult> DownloadCertificateAsync([FromServices] ApiDbContext dbContext)
     {
-        var objects = await dbContext.Settings.Where(s => s.Name == "Certificate").Select(s => new
+        var certificateSetting = await dbContext.Settings.Where(s => s.Name == "Certificate").Select(s => new
         {
             s.BytesValue,
             s.StringValue
         }).SingleAsync();
 
-        IDictionary<string, object>? saveObject = JsonSerializer.Deserialize<IDictionary<string, object>>(objects.StringValue);
+        IDictionary<string, object>? certificateInfo = JsonSerializer.Deserialize<IDictionary<string, object>>(certificateSetting.StringValue);
 
-        return Results.File(objects.BytesValue, "application/x-pkcs12", saveObject["fileName"].ToString());
+        return Results.File(certificateSetting.BytesValue, "application/x-pkcs12", certificateInfo["fileName"].ToString());
     }
 
     public async Task<IResult> DownloadLicenseAsync([FromRoute] int id,

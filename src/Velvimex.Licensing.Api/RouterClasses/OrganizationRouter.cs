@@ -37,7 +37,7 @@ public class OrganizationRouter : RouterBase
             .Accepts<int[]>("application/json")
             .WithName("DeleteOrganization")
             .WithDescription("Delete one or several organizations with provided ids.")
-            .Produces<int>(200, "text/plain");
+            .Produces<int>(StatusCodes.Status200OK, "text/plain");
         app.MapPost(RouteTemplate, PostAsync<Organization>);
         app.MapPut(getRoute, PutAsync<Organization>);
 
@@ -114,7 +114,7 @@ public class OrganizationRouter : RouterBase
                                         var account = add.GetProperty("account").GetString();
                                         // For a social media add the path is
                                         // contacts/contactList/{contactId}/socialMedias.
-                                        var contactId = int.Parse(splitPath[2].ToString());
+                                        var contactId = int.Parse(splitPath[2]);
 
                                         var contact = org.Contacts.ContactList.Single(c => c.Id == contactId);
 
@@ -141,7 +141,7 @@ public class OrganizationRouter : RouterBase
 
                                     var lastElement = splitPath.Last().ToLower();
 
-                                    var contactId2 = int.Parse(splitPath[2].ToString());
+                                    var contactId2 = int.Parse(splitPath[2]);
                                     var contact2 = org.Contacts.ContactList.Single(c => c.Id == contactId2);
                                     var entry = dbContext.Entry(contact2);
 
@@ -151,8 +151,6 @@ public class OrganizationRouter : RouterBase
                                     {
                                         var mediaId = int.Parse(splitPath[4]);
                                         var media = contact2.SocialMedias.Single(m => m.Id == mediaId);
-
-                                        lastElement = splitPath.Last().ToLower();
 
                                         switch (lastElement)
                                         {
@@ -192,7 +190,7 @@ public class OrganizationRouter : RouterBase
 
                                     break;
                                 case "remove":
-                                    var contactId3 = int.Parse(splitPath[2].ToString());
+                                    var contactId3 = int.Parse(splitPath[2]);
                                     var contact3 = org.Contacts.ContactList.Single(c => c.Id == contactId3);
 
                                     if (splitPath.Length > 4 && splitPath[3] == "socialMedias")

@@ -52,7 +52,7 @@ public class ComponentSpecification : EntitySpecification<Component, ComponentLi
 
         var orgIdString = request.Query["org-id"];
 
-        var organization = (Organization?)null;
+        Organization? organization = null;
 
         if (!string.IsNullOrWhiteSpace(orgIdString))
         {
