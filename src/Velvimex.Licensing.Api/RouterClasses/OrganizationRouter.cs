@@ -141,16 +141,16 @@ public class OrganizationRouter : RouterBase
 
                                     var lastElement = splitPath.Last().ToLower();
 
-                                    var contactId2 = int.Parse(splitPath[2]);
-                                    var contact2 = org.Contacts.ContactList.Single(c => c.Id == contactId2);
-                                    var entry = dbContext.Entry(contact2);
+                                    var editedContactId = int.Parse(splitPath[2]);
+                                    var editedContact = org.Contacts.ContactList.Single(c => c.Id == editedContactId);
+                                    var entry = dbContext.Entry(editedContact);
 
                                     // Paths like contacts/contactList/3/socialMedias/7/account
                                     // need at least six segments. Length > 4 only guards index 4.
                                     if(splitPath.Length > 4 && splitPath[3] == "socialMedias")
                                     {
                                         var mediaId = int.Parse(splitPath[4]);
-                                        var media = contact2.SocialMedias.Single(m => m.Id == mediaId);
+                                        var media = editedContact.SocialMedias.Single(m => m.Id == mediaId);
 
                                         switch (lastElement)
                                         {
@@ -172,39 +172,39 @@ public class OrganizationRouter : RouterBase
                                             // Convert.ToInt32 throws if the value is a JsonElement
                                             // or a non-numeric string, because only IConvertible
                                             // values convert.
-                                            contact2.Title = (TitleKind)Convert.ToInt32(operation.Value);
+                                            editedContact.Title = (TitleKind)Convert.ToInt32(operation.Value);
                                             break;
                                         case "name":
-                                            contact2.Name = operation.Value?.ToString()!;
+                                            editedContact.Name = operation.Value?.ToString()!;
                                             break;
                                         case "phone":
-                                            contact2.Phone = operation.Value?.ToString();
+                                            editedContact.Phone = operation.Value?.ToString();
                                             break;
                                         case "position":
-                                            contact2.Position = operation.Value?.ToString();
+                                            editedContact.Position = operation.Value?.ToString();
                                             break;
                                         case "email":
-                                            contact2.EMail = operation.Value?.ToString()!;
+                                            editedContact.EMail = operation.Value?.ToString()!;
                                             break;
                                     }
 
                                     break;
                                 case "remove":
-                                    var contactId3 = int.Parse(splitPath[2]);
-                                    var contact3 = org.Contacts.ContactList.Single(c => c.Id == contactId3);
+                                    var targetContactId = int.Parse(splitPath[2]);
+                                    var targetContact = org.Contacts.ContactList.Single(c => c.Id == targetContactId);
 
                                     if (splitPath.Length > 4 && splitPath[3] == "socialMedias")
                                     {
                                         var mediaId = int.Parse(splitPath[4]);
-                                        var media = contact3.SocialMedias.Single(m => m.Id == mediaId);
-                                        contact3.SocialMedias.Remove(media);
+                                        var media = targetContact.SocialMedias.Single(m => m.Id == mediaId);
+                                        targetContact.SocialMedias.Remove(media);
                                     }
                                     else
                                     {
                                         // Marks the whole contact deleted. Social media entries
                                         // are removed from the collection and picked up by change
                                         // tracking.
-                                        dbContext.Remove(contact3);
+                                        dbContext.Remove(targetContact);
                                     }
                                     break;
                             }
